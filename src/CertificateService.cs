@@ -121,9 +121,9 @@ namespace PelveNo
             store.Open(OpenFlags.OpenExistingOnly);
             try
             {
-                // The collection is returned before Close, and certificates in it stay valid after
-                // the store is closed.
-                return store.Certificates;
+                // A copy is returned before Close, since Mono's Close clears the store's own
+                // collection; certificates in it stay valid after the store is closed.
+                return new X509Certificate2Collection(store.Certificates);
             }
             finally
             {
