@@ -36,7 +36,16 @@ namespace PelveNo
             // the dialog closes.
             if (owner.InvokeRequired)
             {
-                return (T)owner.Invoke((System.Func<T>)(() => ShowWithOwner(dialog)));
+                try
+                {
+                    return (T)owner.Invoke((System.Func<T>)(() => ShowWithOwner(dialog)));
+                }
+                catch (System.Reflection.TargetInvocationException wrapped)
+                {
+                    // Mono wraps what the dialog step threw; it is rethrown as it is, as on Windows.
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(wrapped.InnerException).Throw();
+                    throw;
+                }
             }
             return ShowWithOwner(dialog);
         }
