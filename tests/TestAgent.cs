@@ -94,10 +94,8 @@ namespace PelveNo.Tests
 
         public readonly int Port = FreePort();
         public readonly Dialogs Dialogs = new Dialogs();
-        public readonly UiDispatcher Ui = new UiDispatcher();
         public readonly OriginConsent Consent;
         public readonly CertificateService Certificates;
-        public readonly AgentApi Api;
         private readonly HttpServer server;
         private readonly List<string> files = new List<string>();
         private readonly List<X509Certificate2> stored = new List<X509Certificate2>();
@@ -109,10 +107,10 @@ namespace PelveNo.Tests
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             store.Close();
-            Consent = new OriginConsent(Ui);
-            Certificates = new CertificateService(Ui, new CertificateFileStore(Ui));
-            Api = new AgentApi(Port, Certificates, Consent);
-            server = new HttpServer(Port, Api.Handle);
+            UiDispatcher ui = new UiDispatcher();
+            Consent = new OriginConsent(ui);
+            Certificates = new CertificateService(ui, new CertificateFileStore(ui));
+            server = new HttpServer(Port, new AgentApi(Port, Certificates, Consent).Handle);
             server.Start();
         }
 
