@@ -99,7 +99,7 @@ namespace PelveNo.Tests
         }
 
         [Fact]
-        public void ThreeWrongPasswordsSkipTheFileUntilForgotten()
+        public void ThreeWrongPasswordsSkipTheFile()
         {
             using (TestAgent agent = new TestAgent())
             {
