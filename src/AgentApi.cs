@@ -123,8 +123,8 @@ namespace PelveNo
         {
             return new Dictionary<string, object>
             {
-                { "name", "ralrevel-agent" },
-                { "version", "1.1.0" },
+                { "name", Program.Name },
+                { "version", Program.Version },
                 { "port", port }
             };
         }

@@ -190,7 +190,7 @@ namespace PelveNo
             AgentLog.Write(message);
             ui.Run(delegate(Form owner)
             {
-                MessageBox.Show(owner, message, "LanvoNo Sign Agent", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, message, Program.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return true;
             });
         }

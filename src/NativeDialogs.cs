@@ -16,7 +16,7 @@ namespace PelveNo
         public UiDispatcher()
         {
             owner = new Form();
-            owner.Text = "LanvoNo Sign Agent";
+            owner.Text = Program.DisplayName;
             owner.FormBorderStyle = FormBorderStyle.None;
             owner.ShowInTaskbar = false;
             owner.StartPosition = FormStartPosition.Manual;
