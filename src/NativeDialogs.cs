@@ -67,8 +67,8 @@ namespace PelveNo
         }
     }
 
-    // Password prompt for password-protected certificate files (.p12/.pfx,
-    // .pem/.key). USB tokens have no password: there the smart card PIN is
+    // Password prompt for password-protected certificate files (.p12/.pfx).
+    // USB tokens have no password: there the smart card PIN is
     // entered by the Windows CSP itself at signing time.
     internal static class PasswordDialog
     {
@@ -78,7 +78,7 @@ namespace PelveNo
             {
                 // CreateGraphics gives the screen DPI before layout. All sizes are designed for 96
                 // DPI: at 144 DPI the scale is 1.5 and 400 becomes 600.
-                float dpi = DpiScale(form);
+                float scale = DpiScale(form);
                 form.Text = "LanvoNo Sign Agent - certificate password";
                 form.FormBorderStyle = FormBorderStyle.FixedDialog;
                 form.StartPosition = FormStartPosition.CenterScreen;
@@ -86,30 +86,30 @@ namespace PelveNo
                 form.MaximizeBox = false;
                 form.ShowInTaskbar = false;
                 form.TopMost = true;
-                form.ClientSize = new Size(S(400, dpi), S(160, dpi));
+                form.ClientSize = new Size(Scaled(400, scale), Scaled(160, scale));
 
                 Label label = new Label();
                 label.Text = "Enter the password of the certificate file:\n" + fileName;
-                label.SetBounds(S(12, dpi), S(12, dpi), S(376, dpi), S(36, dpi));
+                label.SetBounds(Scaled(12, scale), Scaled(12, scale), Scaled(376, scale), Scaled(36, scale));
 
                 TextBox password = new TextBox();
                 password.UseSystemPasswordChar = true;
-                password.SetBounds(S(12, dpi), S(54, dpi), S(376, dpi), S(24, dpi));
+                password.SetBounds(Scaled(12, scale), Scaled(54, scale), Scaled(376, scale), Scaled(24, scale));
 
                 Label status = new Label();
                 status.Text = error ?? "";
                 status.ForeColor = Color.Firebrick;
-                status.SetBounds(S(12, dpi), S(84, dpi), S(376, dpi), S(32, dpi));
+                status.SetBounds(Scaled(12, scale), Scaled(84, scale), Scaled(376, scale), Scaled(32, scale));
 
                 Button ok = new Button();
                 ok.Text = "OK";
                 ok.DialogResult = DialogResult.OK;
-                ok.SetBounds(S(226, dpi), S(122, dpi), S(78, dpi), S(28, dpi));
+                ok.SetBounds(Scaled(226, scale), Scaled(122, scale), Scaled(78, scale), Scaled(28, scale));
 
                 Button cancel = new Button();
                 cancel.Text = "Skip";
                 cancel.DialogResult = DialogResult.Cancel;
-                cancel.SetBounds(S(310, dpi), S(122, dpi), S(78, dpi), S(28, dpi));
+                cancel.SetBounds(Scaled(310, scale), Scaled(122, scale), Scaled(78, scale), Scaled(28, scale));
 
                 form.Controls.AddRange(new Control[] { label, password, status, ok, cancel });
                 form.AcceptButton = ok;
@@ -132,7 +132,7 @@ namespace PelveNo
             }
         }
 
-        private static int S(int value, float scale)
+        private static int Scaled(int value, float scale)
         {
             return (int)System.Math.Round(value * scale);
         }
