@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -171,7 +172,7 @@ namespace PelveNo
 
         public void ShowManager()
         {
-            System.Collections.Generic.List<string> origins = AllowedOrigins();
+            List<string> origins = AllowedOrigins();
             if (origins.Count == 0)
             {
                 MessageBox.Show("No website has been allowed yet.", Program.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -211,9 +212,9 @@ namespace PelveNo
             }
         }
 
-        private static System.Collections.Generic.List<string> AllowedOrigins()
+        private static List<string> AllowedOrigins()
         {
-            System.Collections.Generic.List<string> origins = new System.Collections.Generic.List<string>();
+            List<string> origins = new List<string>();
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(KeyPath))
             {
                 if (key != null) origins.AddRange(key.GetValueNames());
